@@ -152,6 +152,7 @@ public static class GameScene
     {
         foreach (var old in Object.FindObjectsByType<GameObject>(FindObjectsSortMode.None))
             Object.DestroyImmediate(old);
+        // Twice, so neither this frame nor the last holds a key.
         ZInput.Hold();
         ZInput.Hold();
         Input.mouseDelta = Input.mouseScrollDelta = Vector2.zero;

@@ -235,8 +235,10 @@ public sealed class Texture2D(int width, int height, TextureFormat format, bool 
         {
             // The texture's rows run from the bottom up, a PNG's from the top down.
             var pixel = pixels[(height - 1 - i / width) * width + i % width];
-            byte[] values = [pixel.r, pixel.g, pixel.b, pixel.a];
-            Array.Copy(values, 0, data, i * channels, channels);
+            var at = i * channels;
+            (data[at], data[at + 1], data[at + 2]) = (pixel.r, pixel.g, pixel.b);
+            if (channels == 4)
+                data[at + 3] = pixel.a;
         }
         using var stream = new System.IO.MemoryStream();
         new ImageWriter().WritePng(data, width, height, (ColorComponents)channels, stream);

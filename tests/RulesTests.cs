@@ -127,7 +127,6 @@ public sealed class RulesTests
 
     private static (RectTransform, NativePhotoHints) Hints(float width)
     {
-        GameScene.Load(true);
         var window = new GameObject("Window", typeof(RectTransform)).GetComponent<RectTransform>();
         window.sizeDelta = new(width, 600);
         var face = new GameObject("Face", typeof(Image)).GetComponent<Image>();
