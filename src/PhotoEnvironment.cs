@@ -88,7 +88,7 @@ internal sealed class PhotoEnvironment
         }
         // Nothing is painted once the environment manager has been replaced, for example after a
         // world change, or while no override is active.
-        if (!owner || (Object)owner != EnvMan.instance || (!time.HasValue && selection < 0))
+        if (!owner || owner != EnvMan.instance || (!time.HasValue && selection < 0))
             return;
 
         // Outside a pause the weather particles run on their own again.
@@ -186,7 +186,7 @@ internal sealed class PhotoEnvironment
             return;
         applied = false;
 
-        if (owner && (Object)owner == EnvMan.instance)
+        if (owner && owner == EnvMan.instance)
             try
             {
                 // Repaint the game's current environment at its own day fraction.
