@@ -7,8 +7,8 @@ namespace ValheimPhotoMode;
 
 internal sealed class PhotoEnvironment
 {
-    private static readonly FieldInfo Fraction = AccessTools.Field(typeof(EnvMan), "m_smoothDayFraction");
-    private static readonly MethodInfo Render = AccessTools.Method(typeof(EnvMan), "SetEnv");
+    private static readonly FieldInfo SmoothDayFraction = AccessTools.Field(typeof(EnvMan), "m_smoothDayFraction");
+    private static readonly MethodInfo SetEnv = AccessTools.Method(typeof(EnvMan), "SetEnv");
     private static readonly FieldInfo CurrentParticles = AccessTools.Field(typeof(EnvMan), "m_currentPSystems");
     private readonly System.Collections.Generic.List<EnvSetup> weather = [];
     private readonly System.Collections.Generic.Dictionary<ParticleSystem, bool> simulated = [];
@@ -140,16 +140,16 @@ internal sealed class PhotoEnvironment
         var evening = Mathf.Min(1 - Mathf.Clamp01((fraction - 0.74f) / -owner.m_sunHorizonTransitionH), 1 - Mathf.Clamp01((fraction - 0.74f) / owner.m_sunHorizonTransitionL));
         var total = day + night + morning + evening;
         // SetEnv reads the smoothed day fraction; present the selected one while painting and restore the game's value afterwards.
-        var ordinaryFraction = (float)Fraction.GetValue(owner);
+        var ordinaryFraction = (float)SmoothDayFraction.GetValue(owner);
         try
         {
-            Fraction.SetValue(owner, fraction);
+            SmoothDayFraction.SetValue(owner, fraction);
             // The weights are passed normalized to sum to one.
-            Render.Invoke(owner, [env, day / total, night / total, morning / total, evening / total, Time.unscaledDeltaTime]);
+            SetEnv.Invoke(owner, [env, day / total, night / total, morning / total, evening / total, Time.unscaledDeltaTime]);
         }
         finally
         {
-            Fraction.SetValue(owner, ordinaryFraction);
+            SmoothDayFraction.SetValue(owner, ordinaryFraction);
         }
 
         // SetEnv may swap the weather particle systems; clear only the
