@@ -30,14 +30,14 @@ internal static class PhotoFiles
             DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss-fff") + "_" +
             Guid.NewGuid().ToString("N").Substring(0, 8) + ".png");
         var partName = finalName + ".part";
-        var wrote = false;
+        var created = false;
         try
         {
             // Writing to a ".part" file with CreateNew and then moving it means a full file name
             // only ever appears once its bytes are complete.
             using (var stream = new FileStream(partName, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
-                wrote = true;
+                created = true;
                 stream.Write(png, 0, png.Length);
             }
             File.Move(partName, finalName);
@@ -46,7 +46,7 @@ internal static class PhotoFiles
         {
             // The part file is removed when the write or the move fails; after a successful move
             // it no longer exists.
-            if (wrote && File.Exists(partName))
+            if (created && File.Exists(partName))
                 File.Delete(partName);
         }
         return finalName;
