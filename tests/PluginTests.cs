@@ -77,7 +77,7 @@ public sealed class PluginTests
         Assert.Equal((MathF.Sqrt(20) - 0.4f) * 0.85f, View.transform.position.magnitude, 3);
         for (var frame = 0; frame < 30; frame++)
             Step(KeyCode.Q);
-        Assert.Equal((130, 130), (View.fieldOfView, GameCamera.instance.m_skyCamera.fieldOfView));
+        Assert.Equal((CameraRules.MaximumFov, CameraRules.MaximumFov), (View.fieldOfView, GameCamera.instance.m_skyCamera.fieldOfView));
     }
 
     [Fact]

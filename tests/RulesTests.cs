@@ -23,7 +23,7 @@ public sealed class RulesTests
     [InlineData(100f, 0f, 1f, 40f)]
     [InlineData(30f, 0f, 1f, 28.5f)]
     [InlineData(0.1f, 0f, -1f, 0.125f)]
-    [InlineData(1f, 5f, 0f, 0.12f)]
+    [InlineData(1f, 5f, 0f, CameraRules.MinimumDistance)]
     public void Dolly_StepsWithDistanceWithinItsLimits(float distance, float forward, float wheel, float result) =>
         Assert.Equal(result, CameraRules.Dolly(distance, forward, wheel, 40f), 4);
 
